@@ -59,12 +59,13 @@ namespace Symenex.Coordinator.Library
         [Conditional("DEBUG")]
         public static void LogString(Exception ex, string stringAppCategory)
         {
-            string.Format(LOG_LINE_TEMPLATE_EXCEPTION, stringAppCategory, DateTime.Now, Environment.UserName.GetHashCode(), ex);
+            LogString(string.Format(LOG_LINE_TEMPLATE_EXCEPTION, stringAppCategory, DateTime.Now, Environment.UserName.GetHashCode(), ex));
         }
 
         [Conditional("DEBUG")]
         public static void LogString(string stringToLog, string stringAppCategory)
         {
+            LogString(string.Format(LOG_LINE_TEMPLATE, stringAppCategory, DateTime.Now, Environment.UserName.GetHashCode(), stringToLog));
         }
     }
 }
