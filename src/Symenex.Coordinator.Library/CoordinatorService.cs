@@ -118,6 +118,7 @@ namespace Symenex.Coordinator.Library
         /// </summary>
         private void EventService_Closed(object sender, EventArgs e)
         {
+            lock (DictionaryCallbacksByUser)
             try
             {
                 ((ICommunicationObject)sender).Closed -= EventService_Closed;

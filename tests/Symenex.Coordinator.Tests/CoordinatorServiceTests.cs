@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using Symenex.Coordinator.Host;
 using Symenex.Coordinator.Library;
 using Xunit;
@@ -48,6 +49,26 @@ namespace Symenex.Coordinator.Tests
     }
 
     /// <summary>
+    /// A subscriber that closes another client when it is called, and answers once that close is done or a second has
+    /// passed.
+    /// </summary>
+    public sealed class ClosingCallback : ICoordinatorServiceCallback
+    {
+        readonly ICommunicationObject _communicationObjectToClose;
+
+        public ClosingCallback(ICommunicationObject communicationObjectToClose)
+        {
+            _communicationObjectToClose = communicationObjectToClose;
+        }
+
+        public void PostCoordinatorEvent(ref CoordinatorData coordinatorData)
+        {
+            Task.Run(_communicationObjectToClose.Close).Wait(1000);
+            coordinatorData.Data.Add("closing");
+        }
+    }
+
+    /// <summary>
     /// The service opened through the host's own start, driven by clients on a loopback port.
     /// Each test has users of its own, as the service's tables outlive a host.
     /// </summary>
@@ -72,8 +93,13 @@ namespace Symenex.Coordinator.Tests
 
         ICoordinatorService Connect(string stringUserId, string stringAnswer, params Operation[] operations)
         {
+            return Connect(stringUserId, new AnsweringCallback(stringAnswer), operations);
+        }
+
+        ICoordinatorService Connect(string stringUserId, ICoordinatorServiceCallback callback, params Operation[] operations)
+        {
             DuplexChannelFactory<ICoordinatorService> channelFactory = new DuplexChannelFactory<ICoordinatorService>(
-                new InstanceContext(new AnsweringCallback(stringAnswer)), new NetTcpBinding(), new EndpointAddress(_stringAddress));
+                new InstanceContext(callback), new NetTcpBinding(), new EndpointAddress(_stringAddress));
             channelFactory.Credentials.Windows.ClientCredential.UserName = stringUserId;
             ICoordinatorService client = channelFactory.CreateChannel();
             foreach (Operation operation in operations)
@@ -171,6 +197,17 @@ namespace Symenex.Coordinator.Tests
 
             Assert.Contains("Closed User:closed", stringWriterTrace.ToString());
             Assert.Equal(new[] { "request", "staying" }, Publish(publisher, Operation.Get));
+        }
+
+        [Fact]
+        public void SubscriberClosingWhileAnEventIsPostedSkipsNoOtherSubscriber()
+        {
+            ICoordinatorService publisher = Connect("closed-during-event", "publisher");
+            ICoordinatorService subscriber = Connect("closed-during-event", "closed", Operation.Get);
+            Connect("closed-during-event", new ClosingCallback((ICommunicationObject)subscriber), Operation.Get);
+            Connect("closed-during-event", "after", Operation.Get);
+
+            Assert.Equal(new[] { "after", "closed", "closing", "request" }, Publish(publisher, Operation.Get));
         }
 
         [Fact]

@@ -104,6 +104,7 @@ namespace Symenex.Service.Coordinator
 
         void EventService_Closed(object sender, EventArgs e)
         {
+            lock (_dictionaryCallbacksByUser)
             try
             {
                 ((ICommunicationObject)sender).Closed -= new EventHandler(EventService_Closed);
@@ -233,6 +234,8 @@ namespace Symenex.Service.Coordinator
                 ICoordinatorServiceCallback callbackSource = OperationContext.Current.GetCallbackChannel<ICoordinatorServiceCallback>();
                 string stringUserId = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 
+                //The lock is held until the thread below has dispatched the event
+                lock (_dictionaryCallbacksByUser)
                 if (_dictionaryCallbacksByUser.ContainsKey(stringUserId))
                 {
                     //Note: Datasets are marshalled by value not by reference
