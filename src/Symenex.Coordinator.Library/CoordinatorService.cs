@@ -137,8 +137,8 @@ namespace Symenex.Coordinator.Library
                 {
                     for (int index = DictionaryCallbacksByUser[stringUserId].Count - 1; 0 <= index; index--)
                     {
-                        string applicaitonOperationId = DictionaryCallbacksByUser[stringUserId].Keys[index];
-                        List<ICoordinatorServiceCallback> listCallbacks = DictionaryCallbacksByUser[stringUserId][applicaitonOperationId];
+                        string applicationOperationId = DictionaryCallbacksByUser[stringUserId].Keys[index];
+                        List<ICoordinatorServiceCallback> listCallbacks = DictionaryCallbacksByUser[stringUserId][applicationOperationId];
 
                         if (listCallbacks.Contains(callback))
                         {
@@ -146,7 +146,7 @@ namespace Symenex.Coordinator.Library
                         }
                         if (listCallbacks.Count == 0)
                         {
-                            DictionaryCallbacksByUser[stringUserId].Remove(applicaitonOperationId);
+                            DictionaryCallbacksByUser[stringUserId].Remove(applicationOperationId);
                         }
                     }
 

@@ -58,10 +58,10 @@ namespace Symenex.Service.Coordinator
                         _hashTableCallbacks.Add(callbackSource, callbackSource);
                         //Bug - GetHashCode() cannot be debugged directly
                         //Iterating the callbacks within the loops hides the sequence and visibility of the callback that raised the event
-                        ICommunicationObject tempCommunicationObject = (ICommunicationObject)callbackSource;
-                        tempCommunicationObject.Closed += EventService_Closed;
-                        if (!_dictionaryUserIds.ContainsKey(tempCommunicationObject))
-                            _dictionaryUserIds.Add(tempCommunicationObject, stringUserId);          //business ID 
+                        ICommunicationObject communicationObject = (ICommunicationObject)callbackSource;
+                        communicationObject.Closed += EventService_Closed;
+                        if (!_dictionaryUserIds.ContainsKey(communicationObject))
+                            _dictionaryUserIds.Add(communicationObject, stringUserId);          //business ID 
                         Console.WriteLine(String.Format("Reg    User:{0} Session:{1}", stringUserId, callbackSource.GetHashCode()));
                     }
 
@@ -79,9 +79,9 @@ namespace Symenex.Service.Coordinator
 
                     if (!_dictionaryCallbacksByUser[stringUserId].ContainsKey(stringBuilderKey.ToString()))
                     {
-                        List<ICoordinatorServiceCallback> tempCallbackList = new List<ICoordinatorServiceCallback>();
-                        tempCallbackList.Add((ICoordinatorServiceCallback)_hashTableCallbacks[callbackSource]);
-                        _dictionaryCallbacksByUser[stringUserId].Add(stringBuilderKey.ToString(), tempCallbackList);
+                        List<ICoordinatorServiceCallback> listCoordinatorServiceCallback = new List<ICoordinatorServiceCallback>();
+                        listCoordinatorServiceCallback.Add((ICoordinatorServiceCallback)_hashTableCallbacks[callbackSource]);
+                        _dictionaryCallbacksByUser[stringUserId].Add(stringBuilderKey.ToString(), listCoordinatorServiceCallback);
                     }
                     else
                     {
@@ -108,14 +108,14 @@ namespace Symenex.Service.Coordinator
             try
             {
                 ((ICommunicationObject)sender).Closed -= new EventHandler(EventService_Closed);
-                ICoordinatorServiceCallback component = (ICoordinatorServiceCallback)sender;
+                ICoordinatorServiceCallback callback = (ICoordinatorServiceCallback)sender;
 
-                ICommunicationObject tempCommunicationObject = (ICommunicationObject)component;
+                ICommunicationObject communicationObject = (ICommunicationObject)callback;
                 string stringUserId = "?????";
-                if (_dictionaryUserIds.ContainsKey(tempCommunicationObject)) 
+                if (_dictionaryUserIds.ContainsKey(communicationObject)) 
                 {
-                    stringUserId = _dictionaryUserIds[tempCommunicationObject];
-                    _dictionaryUserIds.Remove(tempCommunicationObject);
+                    stringUserId = _dictionaryUserIds[communicationObject];
+                    _dictionaryUserIds.Remove(communicationObject);
 
                 }
 
@@ -124,12 +124,12 @@ namespace Symenex.Service.Coordinator
                     for (int count = _dictionaryCallbacksByUser[stringUserId].Count - 1; count >= 0; count--)
                     {
                         string key = _dictionaryCallbacksByUser[stringUserId].Keys[count];
-                        List<ICoordinatorServiceCallback> tempCallbacks =_dictionaryCallbacksByUser[stringUserId][key];
-                        if (tempCallbacks.Contains(component))
+                        List<ICoordinatorServiceCallback> listCallbacks =_dictionaryCallbacksByUser[stringUserId][key];
+                        if (listCallbacks.Contains(callback))
                             {
-                                tempCallbacks.Remove(component);
+                                listCallbacks.Remove(callback);
                             }
-                        if (tempCallbacks.Count == 0)
+                        if (listCallbacks.Count == 0)
                             {
                                 _dictionaryCallbacksByUser[stringUserId].Remove(key);
                             }
@@ -140,11 +140,11 @@ namespace Symenex.Service.Coordinator
                         }
                 }
 
-                    if (_hashTableCallbacks.ContainsValue(component))
+                    if (_hashTableCallbacks.ContainsValue(callback))
                 {
-                    _hashTableCallbacks.Remove(component);
+                    _hashTableCallbacks.Remove(callback);
                     }
-                System.Console.WriteLine(string.Format("Closed User:{0} Session:{1}", stringUserId, component.GetHashCode()));
+                System.Console.WriteLine(string.Format("Closed User:{0} Session:{1}", stringUserId, callback.GetHashCode()));
                 }
             catch (Exception exception)
                 {
@@ -194,8 +194,8 @@ namespace Symenex.Service.Coordinator
 
                     string stringUserId = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 
-                    ICommunicationObject tempCommunicationObject = (ICommunicationObject)callbackSource;
-                    tempCommunicationObject.Closed -= new EventHandler(EventService_Closed);
+                    ICommunicationObject communicationObject = (ICommunicationObject)callbackSource;
+                    communicationObject.Closed -= new EventHandler(EventService_Closed);
 
                     if (_dictionaryCallbacksByUser.ContainsKey(stringUserId))
                         {
@@ -275,7 +275,7 @@ namespace Symenex.Service.Coordinator
                     if (_dictionaryCallbacksByUser[parameterData.UserId].ContainsKey(stringBuilderKey.ToString()))
                     {
                         //Callback possibly disposed (closed)
-                        CoordinatorData coordenatorData = parameterData.CoordinatorData;
+                        CoordinatorData coordinatorData = parameterData.CoordinatorData;
 
                         try
                         {
@@ -290,7 +290,7 @@ namespace Symenex.Service.Coordinator
                                         //Callback possibly disposed (closed)
                                         System.Console.WriteLine(string.Format("Req    User:{0} Session:{1} Application-{2} Operation-{3}", parameterData.UserId, callbackItem.GetHashCode(), parameterData.CoordinatorData.TargetApplication, parameterData.CoordinatorData.TargetOperation));
 
-                                        callbackItem.PostCoordinatorEvent(ref coordenatorData);
+                                        callbackItem.PostCoordinatorEvent(ref coordinatorData);
 
                                         System.Console.WriteLine(string.Format("ReqOK  User:{0} Session:{1} Application-{2} Operation-{3}", parameterData.UserId, callbackItem.GetHashCode(), parameterData.CoordinatorData.TargetApplication, parameterData.CoordinatorData.TargetOperation));
                                     }
@@ -303,7 +303,7 @@ namespace Symenex.Service.Coordinator
                             System.Console.WriteLine("ExecuteCoordinatorEvent Callback Scan error: {0}", exception.ToString());
                         }
 
-                        ((ParameterData)objectCoordinatorData).CoordinatorData = coordenatorData;
+                        ((ParameterData)objectCoordinatorData).CoordinatorData = coordinatorData;
                     }
                 }
             }
