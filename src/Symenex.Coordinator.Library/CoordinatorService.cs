@@ -357,7 +357,7 @@ namespace Symenex.Coordinator.Library
                             Console.WriteLine("ExecuteCoordinatorEvent Callback Maintenance Scan error: {0}", exception);
                         }
                         // Return combined CoordinatorData, All responses to this event
-                        ((ParameterData)objectCoordinatorData).CoordinatorData = coordinatorDataCombined;
+                        parameterData.CoordinatorData = coordinatorDataCombined;
                     }
                     else
                     {
@@ -395,7 +395,7 @@ namespace Symenex.Coordinator.Library
                                 Console.WriteLine("ExecuteCoordinatorEvent Callback Scan error: {0}", exception);
                             }
                             // Return combined CoordinatorData from this event
-                            ((ParameterData)objectCoordinatorData).CoordinatorData = coordinatorDataCombined;
+                            parameterData.CoordinatorData = coordinatorDataCombined;
                         }
                     }
                 }

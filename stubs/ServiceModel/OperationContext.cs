@@ -15,7 +15,6 @@ namespace System.ServiceModel
         {
             _callbackChannel = callbackChannel;
             ServiceSecurityContext = new ServiceSecurityContext(new GenericIdentity(userName));
-            SessionId = Guid.NewGuid().ToString();
         }
 
         /// <summary>
@@ -28,11 +27,6 @@ namespace System.ServiceModel
         /// Who the session's client signed in as.
         /// </summary>
         public ServiceSecurityContext ServiceSecurityContext { get; private set; }
-
-        /// <summary>
-        /// The session's id.
-        /// </summary>
-        public string SessionId { get; private set; }
 
         /// <summary>
         /// The session's callback channel: the same object for every call of the session.

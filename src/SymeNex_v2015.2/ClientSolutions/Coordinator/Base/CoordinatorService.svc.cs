@@ -73,8 +73,8 @@ namespace Symenex.Service.Coordinator
                     #endregion
 
                     StringBuilder stringBuilderKey = new StringBuilder();
-                    stringBuilderKey.Append(((int)application).ToString()); ;
-                    stringBuilderKey.Append('|'); ;
+                    stringBuilderKey.Append(((int)application).ToString());
+                    stringBuilderKey.Append('|');
                     stringBuilderKey.Append(((int)operation).ToString());
 
                     if (!_dictionaryCallbacksByUser[stringUserId].ContainsKey(stringBuilderKey.ToString()))
@@ -91,8 +91,7 @@ namespace Symenex.Service.Coordinator
                         }
                     }
 
-                    string trace = string.Format("Sub    User:{0} Session:{1} Application-{2} Operation-{3}", stringUserId, callbackSource.GetHashCode(), application, operation);
-                    System.Console.WriteLine(trace);
+                    System.Console.WriteLine(string.Format("Sub    User:{0} Session:{1} Application-{2} Operation-{3}", stringUserId, callbackSource.GetHashCode(), application, operation));
                 }
                 catch (Exception exception)
                 {
@@ -160,7 +159,6 @@ namespace Symenex.Service.Coordinator
                 try
                 {
                 ICoordinatorServiceCallback callbackSource = OperationContext.Current.GetCallbackChannel<ICoordinatorServiceCallback>();
-                string stringSessionId = OperationContext.Current.SessionId;
                 string stringUserId = OperationContext.Current.ServiceSecurityContext.PrimaryIdentity.Name;
 
                 StringBuilder stringBuilderKey = new StringBuilder();
@@ -240,8 +238,7 @@ namespace Symenex.Service.Coordinator
                 {
                     //Note: Datasets are marshalled by value not by reference
                     ParameterData parameterData = new ParameterData(callbackSource, coordinatorData, stringUserId);
-                    ThreadStart threadStart = new ThreadStart(()=>ExecuteCoordinatorEvent(parameterData));
-                    Thread thread = new Thread(threadStart);
+                    Thread thread = new Thread(()=>ExecuteCoordinatorEvent(parameterData));
                     thread.Start();
                     thread.Join();
 
@@ -303,7 +300,7 @@ namespace Symenex.Service.Coordinator
                             System.Console.WriteLine("ExecuteCoordinatorEvent Callback Scan error: {0}", exception.ToString());
                         }
 
-                        ((ParameterData)objectCoordinatorData).CoordinatorData = coordinatorData;
+                        parameterData.CoordinatorData = coordinatorData;
                     }
                 }
             }
@@ -392,8 +389,7 @@ namespace Symenex.Service.Coordinator
         {
             lock (_lockingObject)
             {
-                string tempFilePath = Path.Combine(Path.GetTempPath(), LOG_FILE_NAME);
-                FileInfo tempFile = new FileInfo(tempFilePath);
+                FileInfo tempFile = new FileInfo(Path.Combine(Path.GetTempPath(), LOG_FILE_NAME));
 
                 if (tempFile.Exists && tempFile.Length > FILE_SIZE)
                 {
